@@ -2,6 +2,40 @@ using Microsoft.Extensions.Logging;
 
 namespace ZentaVan.Library.Senders
 {
+    public enum SenderType
+    {
+        Tcp,
+        Rs232,
+        CanJ1939
+    }
+
+    public enum SenderMessageType
+    {
+        Standard,
+        Tus
+    }
+
+    public interface ISenderConfig
+    {
+        SenderType SenderType { get; }
+    }
+
+    public interface ISenderCommandData
+    {
+        byte[] Data { get; }
+    }
+
+    public interface ISender
+    {
+        event EventHandler<DisconnectedEventArgs>? Disconnected;
+        event EventHandler<BytesReceivedEventArgs>? BytesReceived;
+
+        bool IsConnected { get; }
+        bool Connect();
+        bool Disconnect();
+        ExecuteCommandResult ExecuteCommand(ISenderCommandData data);
+    }
+
     public class SenderConfigCanJ1939 : ISenderConfig
     {
         public SenderType SenderType => SenderType.CanJ1939;

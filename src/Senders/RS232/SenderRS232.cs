@@ -10,11 +10,21 @@ namespace ZentaVan.Library.Senders.RS232
         private readonly int _stopBits;
         private readonly string _parity;
         private SerialPort _serialPort = null!;
+        private readonly object _lock = new object();
 
         public event EventHandler<DisconnectedEventArgs>? Disconnected;
         public event EventHandler<BytesReceivedEventArgs>? BytesReceived;
 
         public bool IsConnected { get; private set; }
+
+        public SenderRs232(string comPort, int baudRate, int dataBits, int stopBits, string parity)
+        {
+            _comPort = comPort;
+            _baudRate = baudRate;
+            _dataBits = dataBits;
+            _stopBits = stopBits;
+            _parity = parity;
+        }
 
         #region BCC
 
@@ -84,6 +94,8 @@ namespace ZentaVan.Library.Senders.RS232
                 _serialPort.DiscardOutBuffer();
 
                 IsConnected = _serialPort.IsOpen;
+                var port = _serialPort;
+                _ = Task.Run(() => ReceiveLoop(port));
                 return IsConnected;
             }
             catch (Exception ex)
@@ -99,7 +111,11 @@ namespace ZentaVan.Library.Senders.RS232
             try
             {
                 if (_serialPort != null && _serialPort.IsOpen)
+                {
+                    IsConnected = false;
                     _serialPort.Close();
+                    Disconnected?.Invoke(this, new DisconnectedEventArgs(false, true, null));
+                }
 
                 IsConnected = false;
                 return true;
@@ -108,6 +124,77 @@ namespace ZentaVan.Library.Senders.RS232
             {
                 Console.WriteLine("[RS232 Disconnect] Error: " + ex.Message);
                 return false;
+            }
+        }
+        #endregion
+
+        #region Send e Receive
+        // ------------------------------------------------------------------
+        /// <summary>Frame on the wire: the command bytes, their BCC, then CR.</summary>
+        public ExecuteCommandResult ExecuteCommand(ISenderCommandData data)
+        {
+            try
+            {
+                byte[] frame = [.. data.Data, CalculateBCC(data.Data), 0x0D];
+                lock (_lock)     // keep write serialized
+                {
+                    _serialPort.Write(frame, 0, frame.Length);
+                }
+
+                return new ExecuteCommandResult
+                {
+                    Success = true,
+                    Message = "Sent",
+                    MessageCode = 0,
+                    Data = null
+                };
+            }
+            catch (Exception ex)
+            {
+                return new ExecuteCommandResult
+                {
+                    Success = false,
+                    MessageCode = -99,
+                    Message = "Error: " + ex.Message
+                };
+            }
+        }
+
+        /// <summary>Raises every byte up to and including CR as one BytesReceived, unchanged.</summary>
+        private void ReceiveLoop(SerialPort port)
+        {
+            var line = new List<byte>();
+            try
+            {
+                while (port.IsOpen)
+                {
+                    int read;
+                    try
+                    {
+                        read = port.ReadByte();
+                    }
+                    catch (TimeoutException)
+                    {
+                        continue;
+                    }
+
+                    line.Add((byte)read);
+                    if (read == 0x0D)
+                    {
+                        BytesReceived?.Invoke(this, new BytesReceivedEventArgs([.. line], SenderType.Rs232));
+                        line.Clear();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // After Disconnect the port is closed on purpose and Disconnected is already raised.
+                if (IsConnected && port == _serialPort)
+                {
+                    IsConnected = false;
+                    Console.WriteLine("[RS232 Receive] Error: " + ex.Message);
+                    Disconnected?.Invoke(this, new DisconnectedEventArgs(true, false, ex));
+                }
             }
         }
         #endregion

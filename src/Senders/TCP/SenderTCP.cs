@@ -65,6 +65,9 @@ namespace ZentaVan.Library.Senders.TCP
                 // imporant:  without time-out write operazions can loop for hours ......
                 _stream.WriteTimeout = 2000;   // 2 s
 
+                // Each connection reports its own disconnection once.
+                Interlocked.Exchange(ref _disconnectedRaised, 0);
+
                 // Set before the loop starts so IsConnected is true as soon as Connect returns.
                 _isAlive = true;
                 _receiveLoopCompleted = new TaskCompletionSource<bool>();
@@ -298,8 +301,7 @@ namespace ZentaVan.Library.Senders.TCP
         }
 
         /// <summary>
-        /// Never reset back to 0 here, so after the first Disconnected this instance never raises
-        /// it again, even after reconnecting.
+        /// Reset to 0 by Connect, so Disconnected is raised once per connection.
         /// </summary>
         private int _disconnectedRaised = 0;
         private void SafeRaiseDisconnected(bool errorDetected, bool closedGracefully, Exception? exception)

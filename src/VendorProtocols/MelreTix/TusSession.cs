@@ -26,6 +26,15 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
         public bool StrictSourceBinding { get; init; } = true;
     }
 
+    /// <summary>Esito di una sessione TUS.</summary>
+    internal enum TusCompletion
+    {
+        Completed,
+        Failed,
+        Aborted,
+        Timeout
+    }
+
     /// <summary>
     /// Sessione TUS per una singola risposta multi chunk (SEQSTART/POS/END/RESULT/REASON).
     /// Vive in StandardCommandManager e viene aggiornata nell’handler dedicato.
@@ -73,6 +82,9 @@ namespace ZentaVan.Library.VendorProtocols.MelreTix
 
         /// <summary>Motivo finale.</summary>
         public TusCompletion CompletionReason { get; set; }
+
+        /// <summary>Codice di REASON inviato dal device (solo Failed).</summary>
+        public byte? ReasonCode { get; set; }
 
         /// <summary>True quando la transazione è stata conclusa (Completed/Failed/Aborted/Timeout).</summary>
         public bool Closed { get; set; }
