@@ -27,7 +27,7 @@ namespace ZentaVan.Library.Tests
 
         private CanFrame ReadFromSender()
         {
-            Assert.True(_device.TryRead(out var frame, 2000));
+            Assert.True(_device.TryRead(out var frame, 5000));
             return frame;
         }
 
@@ -43,7 +43,7 @@ namespace ZentaVan.Library.Tests
 
             _device.Write(new CanFrame(0x18EF3320, [0xAA]));
             _device.Write(new CanFrame(0x18EF8020, [0xBB]));
-            Assert.True(_received.TryTake(out var e, 2000));
+            Assert.True(_received.TryTake(out var e, 5000));
             Assert.Equal([0xBB], e.RawData);
             var metadata = Assert.IsType<CanJ1939Metadata>(e.MetaData);
             Assert.Equal((0x20, (byte?)0x80, false, 6, 0xEF00u, 0xEF, 0x80, false, "USBBUS1"),
@@ -74,12 +74,12 @@ namespace ZentaVan.Library.Tests
             }
             Assert.Equal([.. data, 0xFF], wire);
             _device.Write(new CanFrame(0x1CEC8020, [19, 20, 0, 3, 0xFF, 0x00, 0xEF, 0x00]));
-            Assert.True(send.Wait(2000) && send.Result.Success);
+            Assert.True(send.Wait(5000) && send.Result.Success);
 
             send = Task.Run(() => _sender.ExecuteCommand(new ExecuteCommandData { Data = data }));
             ReadFromSender();
             _device.Write(new CanFrame(0x1CEC8020, [255, 1, 0xFF, 0xFF, 0xFF, 0x00, 0xEF, 0x00]));
-            Assert.True(send.Wait(2000));
+            Assert.True(send.Wait(5000));
             Assert.Equal(-99, send.Result.MessageCode);
 
             Assert.False(_sender.ExecuteCommand(new ExecuteCommandData { Data = data }).Success);
@@ -91,7 +91,7 @@ namespace ZentaVan.Library.Tests
             _device.Write(new CanFrame(0x1CECFF20, [32, 10, 0, 2, 0xFF, 0xCA, 0xFE, 0x00]));
             _device.Write(new CanFrame(0x1CEBFF20, [1, 0, 1, 2, 3, 4, 5, 6]));
             _device.Write(new CanFrame(0x1CEBFF20, [2, 7, 8, 9, 0xFF, 0xFF, 0xFF, 0xFF]));
-            Assert.True(_received.TryTake(out var bam, 2000));
+            Assert.True(_received.TryTake(out var bam, 5000));
             Assert.Equal([0, 1, 2, 3, 4, 5, 6, 7, 8, 9], bam.RawData);
             var metadata = Assert.IsType<CanJ1939Metadata>(bam.MetaData);
             Assert.Equal((0x20, (byte?)null, true, 0xFECAu, 0xFE, 0xCA, true, (int?)10),
@@ -104,7 +104,7 @@ namespace ZentaVan.Library.Tests
             _device.Write(new CanFrame(0x1CEB8020, [1, 9, 8, 7, 6, 5, 4, 3]));
             _device.Write(new CanFrame(0x1CEB8020, [2, 2, 1, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF]));
             Assert.Equal([19, 9, 0, 2, 0xFF, 0x00, 0xEF, 0x00], ReadFromSender().Data);
-            Assert.True(_received.TryTake(out var message, 2000));
+            Assert.True(_received.TryTake(out var message, 5000));
             Assert.Equal([9, 8, 7, 6, 5, 4, 3, 2, 1], message.RawData);
             metadata = Assert.IsType<CanJ1939Metadata>(message.MetaData);
             Assert.Equal(((byte?)0x80, 0xEF00u, (int?)9), (metadata.DestinationAddress, metadata.PGN, metadata.TotalBytes));

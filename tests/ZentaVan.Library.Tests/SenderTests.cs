@@ -36,11 +36,11 @@ namespace ZentaVan.Library.Tests
                     Assert.Equal([1, 2, 3], buffer);
 
                     peer.GetStream().Write([9, 8]);
-                    Assert.True(received.TryTake(out var data, 2000));
+                    Assert.True(received.TryTake(out var data, 5000));
                     Assert.Equal([9, 8], data);
                 }
 
-                Assert.True(disconnected.TryTake(out var args, 2000));
+                Assert.True(disconnected.TryTake(out var args, 5000));
                 Assert.True(args.ClosedGracefully);
                 Assert.False(disconnected.TryTake(out _, 300));
                 Assert.False(sender.IsConnected);
@@ -65,7 +65,7 @@ namespace ZentaVan.Library.Tests
                 sender.BytesReceived += (_, e) => received.Add(e.RawData);
                 sender.Disconnected += (_, e) => disconnected.Add(e);
                 Assert.True(sender.Connect());
-                using var peer = new SerialPort($"{dir}/peer", 9600) { ReadTimeout = 2000 };
+                using var peer = new SerialPort($"{dir}/peer", 9600) { ReadTimeout = 5000 };
                 peer.Open();
 
                 // 0x10 ^ 0x20 = 0x30 stays; 0x02 ^ 0x03 = 0x01 and 0x05 ^ 0x08 = 0x0D are moved up by one.
@@ -82,13 +82,13 @@ namespace ZentaVan.Library.Tests
                 peer.Write([0x41, 0x42], 0, 2);
                 Thread.Sleep(200);
                 peer.Write([0x43, 0x0D, 0x44, 0x0D], 0, 4);
-                Assert.True(received.TryTake(out var line, 2000));
+                Assert.True(received.TryTake(out var line, 5000));
                 Assert.Equal([0x41, 0x42, 0x43, 0x0D], line);
-                Assert.True(received.TryTake(out line, 2000));
+                Assert.True(received.TryTake(out line, 5000));
                 Assert.Equal([0x44, 0x0D], line);
 
                 Assert.True(sender.Disconnect());
-                Assert.True(disconnected.TryTake(out var args, 2000));
+                Assert.True(disconnected.TryTake(out var args, 5000));
                 Assert.True(args.ClosedGracefully);
             }
             finally

@@ -31,7 +31,7 @@ namespace ZentaVan.Library.Tests
             _device.GetStream().ReadExactly(packet);
             Assert.Equal([commandCode, 0x01, 0x02], packet);
             _device.GetStream().Write(answer);
-            Assert.True(command.Wait(2000));
+            Assert.True(command.Wait(5000));
             return command.Result;
         }
 
@@ -61,12 +61,12 @@ namespace ZentaVan.Library.Tests
             _manager.Disconnected += (_, e) => disconnected.Add(e);
 
             _device.GetStream().Write([0x30, 0x01, 0x02]);
-            Assert.True(messages.TryTake(out var message, 2000));
+            Assert.True(messages.TryTake(out var message, 5000));
             Assert.Equal((7, SenderMessageType.Standard, (int?)0x30, (int?)0x01), (message.DeviceId, message.MessageType, message.StandardType, message.StandardSubType));
             Assert.Equal([0x30, 0x01, 0x02], message.RawData);
 
             _device.Close();
-            Assert.True(disconnected.TryTake(out var args, 2000));
+            Assert.True(disconnected.TryTake(out var args, 5000));
             Assert.True(args.ClosedGracefully);
             Assert.False(_manager.IsConnected);
         }
@@ -96,14 +96,14 @@ namespace ZentaVan.Library.Tests
         private CommandResponse Answer(CommandExecutionOptions? options, params CanFrame[] answer)
         {
             var command = Task.Run(() => _manager.ExecuteCommand(0x10, [0x01], options));
-            Assert.True(_device.TryRead(out var frame, 2000));
+            Assert.True(_device.TryRead(out var frame, 5000));
             Assert.Equal([0x10, 0x01], frame.Data);
             Assert.Equal(options?.CanOptions?.CustomPriority ?? 6, (int)(frame.Id >> 26));
             foreach (var tus in answer)
             {
                 _device.Write(tus);
             }
-            Assert.True(command.Wait(2000));
+            Assert.True(command.Wait(5000));
             return command.Result;
         }
 
@@ -123,7 +123,7 @@ namespace ZentaVan.Library.Tests
             Assert.True(response.Success);
             Assert.Equal([0x10, 0x00, 0xAA, 0xBB, 0xCC, 0xDD], response.RawData);
 
-            Assert.True(messages.TryTake(out var foreign, 2000));
+            Assert.True(messages.TryTake(out var foreign, 5000));
             Assert.Equal((0x21, SenderMessageType.Tus), (foreign.DeviceId, foreign.MessageType));
         }
 

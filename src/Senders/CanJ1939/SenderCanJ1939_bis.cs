@@ -102,7 +102,7 @@ namespace ZentaVan.Library.Senders.CanJ1939
 
                 var can = _can;
                 var token = _cts.Token;
-                _ = Task.Run(() => ReceiveLoop(can, token));
+                _ = Task.Factory.StartNew(() => ReceiveLoop(can, token), TaskCreationOptions.LongRunning);
 
                 _logger.LogInformation($"[CAN] Connected - {_channel} {_baudRate}");
                 return true;

@@ -95,7 +95,7 @@ namespace ZentaVan.Library.Senders.RS232
 
                 IsConnected = _serialPort.IsOpen;
                 var port = _serialPort;
-                _ = Task.Run(() => ReceiveLoop(port));
+                _ = Task.Factory.StartNew(() => ReceiveLoop(port), TaskCreationOptions.LongRunning);
                 return IsConnected;
             }
             catch (Exception ex)
