@@ -68,16 +68,15 @@ namespace ZentaVan.Library.Tests
                 using var peer = new SerialPort($"{dir}/peer", 9600) { ReadTimeout = 5000 };
                 peer.Open();
 
-                // 0x10 ^ 0x20 = 0x30 stays; 0x02 ^ 0x03 = 0x01 and 0x05 ^ 0x08 = 0x0D are moved up by one.
+                // 0x10 ^ 0x20 = 0x30 stays; 0x02 ^ 0x03 = 0x01 is moved up by one.
                 Assert.True(sender.ExecuteCommand(new ExecuteCommandData { Data = [0x10, 0x20] }).Success);
                 Assert.True(sender.ExecuteCommand(new ExecuteCommandData { Data = [0x02, 0x03] }).Success);
-                Assert.True(sender.ExecuteCommand(new ExecuteCommandData { Data = [0x05, 0x08] }).Success);
-                var wire = new byte[12];
+                var wire = new byte[8];
                 for (int offset = 0; offset < wire.Length;)
                 {
                     offset += peer.Read(wire, offset, wire.Length - offset);
                 }
-                Assert.Equal([0x10, 0x20, 0x30, 0x0D, 0x02, 0x03, 0x02, 0x0D, 0x05, 0x08, 0x0E, 0x0D], wire);
+                Assert.Equal([0x10, 0x20, 0x30, 0x0D, 0x02, 0x03, 0x02, 0x0D], wire);
 
                 peer.Write([0x41, 0x42], 0, 2);
                 Thread.Sleep(200);

@@ -68,7 +68,6 @@ namespace ZentaVan.Library.Senders.CanJ1939
         {
             public required byte[] Buffer { get; init; }
             public required int TotalBytes { get; init; }
-            public required int Packets { get; init; }
             public required uint Pgn { get; init; }
             public required byte Priority { get; init; }
             public required bool IsBam { get; init; }
@@ -295,12 +294,10 @@ namespace ZentaVan.Library.Senders.CanJ1939
             {
                 case TpRts when destination == _masterAddress:
                 case TpBam when destination == null:
-                    int totalBytes = data[1] | data[2] << 8;
                     _reassembly[source] = new TpReassembly
                     {
                         Buffer = new byte[data[3] * 7],
-                        TotalBytes = totalBytes,
-                        Packets = data[3],
+                        TotalBytes = data[1] | data[2] << 8,
                         Pgn = pgn,
                         Priority = priority,
                         IsBam = data[0] == TpBam
@@ -323,13 +320,14 @@ namespace ZentaVan.Library.Senders.CanJ1939
 
         private void HandleTpDt(byte source, byte[] data)
         {
-            if (!_reassembly.TryGetValue(source, out var message) || data[0] < 1 || data[0] > message.Packets)
+            if (!_reassembly.TryGetValue(source, out var message) || data[0] < 1 || data[0] * 7 > message.Buffer.Length)
             {
                 return;
             }
 
             Array.Copy(data, 1, message.Buffer, (data[0] - 1) * 7, 7);
-            if (data[0] < message.Packets)
+            int packets = message.Buffer.Length / 7;
+            if (data[0] < packets)
             {
                 return;
             }
@@ -337,7 +335,7 @@ namespace ZentaVan.Library.Senders.CanJ1939
             _reassembly.Remove(source);
             if (!message.IsBam)
             {
-                Write(TpPriority, PgnTpCm, source, [TpEndOfMsgAck, (byte)message.TotalBytes, (byte)(message.TotalBytes >> 8), (byte)message.Packets, 0xFF, .. PgnBytes(message.Pgn)]);
+                Write(TpPriority, PgnTpCm, source, [TpEndOfMsgAck, (byte)message.TotalBytes, (byte)(message.TotalBytes >> 8), (byte)packets, 0xFF, .. PgnBytes(message.Pgn)]);
             }
 
             Deliver(message.Buffer[..message.TotalBytes], source, message.IsBam ? null : _masterAddress, message.Priority, message.Pgn, true);
