@@ -64,9 +64,13 @@ namespace ZentaVan.Library.Tests
                 var disconnected = new BlockingCollection<DisconnectedEventArgs>();
                 sender.BytesReceived += (_, e) => received.Add(e.RawData);
                 sender.Disconnected += (_, e) => disconnected.Add(e);
-                Assert.True(sender.Connect());
                 using var peer = new SerialPort($"{dir}/peer", 9600) { ReadTimeout = 5000 };
                 peer.Open();
+
+                // Bytes the device sends while the port opens are dropped, and Connect still returns.
+                peer.Write([0x55, 0x0D], 0, 2);
+                Thread.Sleep(200);
+                Assert.True(Task.Run(sender.Connect).Wait(5000));
 
                 // 0x10 ^ 0x20 = 0x30 stays; 0x02 ^ 0x03 = 0x01 is moved up by one.
                 Assert.True(sender.ExecuteCommand(new ExecuteCommandData { Data = [0x10, 0x20] }).Success);

@@ -95,6 +95,10 @@ namespace ZentaVan.Library.Senders.CanJ1939
         {
             try
             {
+                // A previous connection's loop and handle are stopped and released first.
+                _cts?.Cancel();
+                _cts?.Dispose();
+                _can?.Dispose();
                 _can = CanChannel.Open(_channel.ToString(), _baudRate == SenderCanJ1939Baudrate.BAUD_500K ? 500_000 : 250_000);
                 _cts = new CancellationTokenSource();
                 _isAlive = true;

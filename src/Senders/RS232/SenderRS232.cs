@@ -77,16 +77,17 @@ namespace ZentaVan.Library.Senders.RS232
                 };
 
                 _serialPort.Open();
-                // These loops spin without a timeout until the driver buffers report empty.
+                // These loops spin without a timeout until the driver buffers report empty; bytes
+                // the device sends meanwhile are discarded.
                 while (_serialPort.BytesToWrite > 0) { }
-                while (_serialPort.BytesToRead > 0) { }
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); }
                 while (_serialPort.BytesToWrite > 0) { }
-                while (_serialPort.BytesToRead > 0) { }
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); }
 
                 Thread.Sleep(100);
 
                 while (_serialPort.BytesToWrite > 0) { }
-                while (_serialPort.BytesToRead > 0) { }
+                while (_serialPort.BytesToRead > 0) { _serialPort.DiscardInBuffer(); }
 
                 // Drops any bytes received during open so the first command starts with empty
                 // buffers.

@@ -48,8 +48,9 @@ namespace ZentaVan.Library.Senders.TCP
             {
                 Debug_WriteLine("[Connect] Start");
 
-                // A fresh token source per connect; the previous one is neither cancelled nor
-                // disposed here.
+                // A fresh token source per connect; the previous one is cancelled and disposed.
+                _cts?.Cancel();
+                _cts?.Dispose();
                 _cts = new CancellationTokenSource();
 
                 _tcpClient = new TcpClient();
@@ -84,6 +85,7 @@ namespace ZentaVan.Library.Senders.TCP
             {
                 Debug_WriteLine("[Connect] Error - " + ex.Message);
                 _logger.LogError(ex, "[Connect] ERROR");
+                _tcpClient?.Dispose();
                 return false;
             }
         }
@@ -148,6 +150,10 @@ namespace ZentaVan.Library.Senders.TCP
             // Reads are chunked at up to 1024 bytes, so one device frame may arrive split across
             // several events or merged with the next.
             var buffer = new byte[1024];
+            // The connection this loop serves: a Connect made after it ends keeps its own.
+            var stream = _stream!;
+            var tcpClient = _tcpClient;
+            var receiveLoopCompleted = _receiveLoopCompleted!;
             try
             {
                 int attempt = 0;
@@ -156,7 +162,7 @@ namespace ZentaVan.Library.Senders.TCP
                 {
                     try
                     {
-                        int read = await _stream!.ReadAsync(buffer, 0, buffer.Length, token);
+                        int read = await stream.ReadAsync(buffer, 0, buffer.Length, token);
 
                         // 🔹 CONTROLLO CHIUSURA: read == 0 > peer ha chiuso la connessione
                         if (read == 0)
@@ -234,31 +240,32 @@ namespace ZentaVan.Library.Senders.TCP
                 Debug_WriteLine("[ReceiveLoopAsync] Chiusura risorse");
                 try
                 {
-                    _stream?.Close();
+                    stream.Close();
                 }
                 catch { }
 
                 try
                 {
-                    _tcpClient?.Close();
+                    tcpClient?.Close();
                 }
                 catch { }
                 try
                 {
-                    _stream?.Dispose();
+                    stream.Dispose();
                 }
                 catch { }
 
                 try
                 {
-                    _tcpClient?.Dispose();
+                    tcpClient?.Dispose();
                 }
                 catch { }
 
-                _isAlive = false;
+                if (_stream == stream)
+                    _isAlive = false;
                 // TrySetResult tolerates a second completion, which cannot happen since each
                 // Connect creates a new source.
-                _receiveLoopCompleted!.TrySetResult(true);
+                receiveLoopCompleted.TrySetResult(true);
                 Debug_WriteLine("[ReceiveLoopAsync] END");
             }
         }
