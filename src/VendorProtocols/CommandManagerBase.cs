@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZentaVan.Library.Senders;
 using System;
-using System.Net.Sockets;
 
 namespace ZentaVan.Library.VendorProtocols
 {
